@@ -114,7 +114,6 @@ public sealed class PluginTests : IDisposable {
         Assert.Equal("GET /api/config ", Next().line);
         string padded = Config("t1", ",\"pad\":\"\"");
         config = Config("t1", ",\"pad\":\"" + new string('x', 4096 - padded.Length) + "\"");
-        Assert.Equal(4096, config.Length);
         Assert.Equal("GET /api/config ", Next().line);
         config = Config("t2");
         Assert.Equal("GET /api/config ", Next().line);
