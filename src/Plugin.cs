@@ -60,7 +60,7 @@ namespace ScavlandLiveMap {
             // Fallback for a player created before the event was hooked. The search runs at most
             // once per second.
             if (player == null && Time.unscaledTime >= nextFind) { nextFind = Time.unscaledTime + 1f; player = UnityEngine.Object.FindObjectOfType<PlayerController>(); }
-            Scene active = SceneManager.GetActiveScene(); string scene = active.name, status;
+            string scene = SceneManager.GetActiveScene().name, status;
             Vector3 position;
             if (SceneLoader.IsLoadingScene || GameManager.IsLoadingGame) status = "loading";
             else if (BunkerManager.IsInBunker) status = "bunker";
